@@ -1618,7 +1618,7 @@ namespace TaldaNo.Connector.Core.Library
             {
                 // Get a list of all trust relationships of the current forest
 
-                ReadOnlyTrustRelationshipInformationCollection relationships = originateForest.GetAllTrustRelationships();
+                TrustRelationshipInformationCollection relationships = originateForest.GetAllTrustRelationships();
 
                 foreach (TrustRelationshipInformation relationship in relationships)
                 {

@@ -1,5 +1,4 @@
 using TaldaNo.Connector.Core.Data;
-using TaldaNo.Connector.Core.Extensions;
 using TaldaNo.Connector.Core.Net;
 using log4net;
 using Microsoft.Win32;
