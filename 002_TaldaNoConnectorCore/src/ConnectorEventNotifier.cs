@@ -28,6 +28,18 @@ namespace TaldaNo.Connector.Core.Library
 
         public void Notify()
         {
+            try
+            {
+                var binding = Settings.CoreUrl.StartsWith("https:", StringComparison.OrdinalIgnoreCase) ? new BasicHttpBinding(BasicHttpSecurityMode.Transport) : new BasicHttpBinding();
+                using (var factory = new ChannelFactory<ICoreService>(binding, new EndpointAddress(Settings.CoreUrl)))
+                {
+                    NotifyHelper(factory.CreateChannel());
+                }
+            }
+            catch (Exception e)
+            {
+                s_logger.WarnFormat("Failed to notify {0} to the core service at {1}: {2}", m_name, Settings.CoreUrl, e);
+            }
         }
 
         private void NotifyHelper(ICoreService channel)

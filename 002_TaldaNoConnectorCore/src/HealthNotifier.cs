@@ -19,7 +19,7 @@ namespace TaldaNo.Connector.Core.Library
 
             s_siteNameErrorEventNotifier = new ConnectorEventNotifier(/*name*/"SiteNameErrorEvent",
                 Settings.GetInt("AD.SiteNameErrorEventNotifierMaxEventEntries", 1),
-                Settings.GroupsEnumerationErrorEventNotifierInterval);
+                Settings.SiteNameErrorEventNotifierInterval);
 
             s_connectorEventNotifiers = new ConnectorEventNotifier[]{
                 s_groupsEnumerationErrorEventNotifier,
