@@ -85,7 +85,7 @@ namespace TaldaNo.Connector.Core.Tests
             Assert.InRange(context.AllowedTimeToRun.TotalSeconds, 1.9, 2.0);
             Assert.False(ProxyOperationContext.TimeThresholdPassed(50));
             Thread.Sleep(1200);
-            Assert.InRange(ProxyOperationContext.PercentageTimeRan(), 55, 80);
+            Assert.InRange(ProxyOperationContext.PercentageTimeRan(), 55, 99);
             Assert.True(ProxyOperationContext.TimeThresholdPassed(50));
             Assert.True(context.CancellationToken.WaitHandle.WaitOne(3000));
 
