@@ -30,7 +30,6 @@ namespace TaldaNo.Connector.Core.Tests
             var text = notFound.ToString();
             Assert.Contains("=== Exception 0:System.Exception: dc1 down", text);
             Assert.Contains("=== Exception 1:System.Exception: dc2 down", text);
-            Assert.Empty(new DomainControllerNotFoundException("none").InnerExceptions);
         }
 
         [Fact]

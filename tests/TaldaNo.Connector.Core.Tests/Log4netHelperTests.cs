@@ -219,7 +219,6 @@ namespace TaldaNo.Connector.Core.Tests
             }
             Assert.Equal("captured output", Logged("Console").Last());
 
-            Log4NetLogger.RegisterAsCoreLogger();
             var core = new Log4NetLogger("Core");
             core.WarnFormat("w{0}", 1);
             core.ErrorFormat("e{0}", 2);

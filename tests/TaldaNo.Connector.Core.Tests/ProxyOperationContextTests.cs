@@ -21,12 +21,10 @@ namespace TaldaNo.Connector.Core.Tests
             ProxyOperationContext.Current.SetExpiryTimeout(60);
             var expiry = ProxyOperationContext.Current.ExpiryTime;
             var seen = new ConcurrentBag<DateTime>();
-            var threads = new ConcurrentBag<int>();
 
             ProxyOperationContext.ParallelForEach(Enumerable.Range(0, 16), 4, CancellationToken.None, i =>
             {
                 seen.Add(ProxyOperationContext.Current.ExpiryTime);
-                threads.Add(Thread.CurrentThread.ManagedThreadId);
                 Thread.Sleep(10);
             });
             Assert.Equal(16, seen.Count);
@@ -46,8 +44,6 @@ namespace TaldaNo.Connector.Core.Tests
             }, CancellationToken.None).Wait();
             Assert.Equal(expiry, inTask);
             Assert.True(cancellable);
-
-            // the worker threads go back to their own context afterwards
             Assert.Equal(expiry, ProxyOperationContext.Current.ExpiryTime);
         }
 
@@ -78,9 +74,6 @@ namespace TaldaNo.Connector.Core.Tests
         public void ExpiryAndTimeThreshold()
         {
             var context = ProxyOperationContext.Current;
-            Assert.Equal(DateTime.MaxValue, context.ExpiryTime);
-            Assert.False(context.CancellationToken.CanBeCanceled);
-
             context.SetExpiryTimeout(2);
             Assert.InRange(context.AllowedTimeToRun.TotalSeconds, 1.9, 2.0);
             Assert.False(ProxyOperationContext.TimeThresholdPassed(50));

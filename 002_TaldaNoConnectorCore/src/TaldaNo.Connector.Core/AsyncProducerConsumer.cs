@@ -196,9 +196,10 @@ namespace TaldaNo.Connector.Core
                         return;
                     }
                     DateTime waitUntil = DateTime.UtcNow + MinWaitForItems;
-                    while (m_queue.Count < MaximumBatchSize && m_flushing == 0 && !m_stopping && DateTime.UtcNow < waitUntil)
+                    TimeSpan remaining;
+                    while (m_queue.Count < MaximumBatchSize && m_flushing == 0 && !m_stopping && (remaining = waitUntil - DateTime.UtcNow) > TimeSpan.Zero)
                     {
-                        Monitor.Wait(m_lock, waitUntil - DateTime.UtcNow);
+                        Monitor.Wait(m_lock, remaining);
                     }
                     while (m_queue.Count > 0 && batch.Count < MaximumBatchSize)
                     {
