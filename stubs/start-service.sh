@@ -4,7 +4,7 @@
 #   1. builds the host (stubs/ServiceHost, which brings the library, the native stand-in and
 #      CSEADPwSyncHelper.exe) and stubs/ProxyServices (dotnet build is incremental; SKIP_BUILD=1 skips it)
 #   2. starts and seeds the Samba AD DC (stubs/samba-dc/start-dc.sh, seed-data.sh)
-#   3. starts ProxyServices: the proxy on net.tcp://127.0.0.1:9521/OnPremRpc (the seeded SCP's URI), answering
+#   3. starts ProxyServices: the proxy on net.tcp://127.0.0.3:9521/OnPremRpc (PROXY1's seeded SCP URI), answering
 #      $PROXY_RESULT (default Successful), and the core service on http://127.0.0.1:$CORE_PORT/ (default 9580)
 #   4. runs the host in $RUN_DIR (default stubs/ServiceHost/bin/run), which holds the .cpws folder (one folder
 #      whose name is the literal Windows path) and Mono's registry (registry/, MONO_REGISTRY_PATH), preset on
@@ -25,8 +25,8 @@ PROXY_EXE=$ROOT/stubs/ProxyServices/bin/Debug/net48/ProxyServices.exe
 CPWS_DIR='C:\Windows\System32\config\systemprofile\AppData\Local\ZENMEZO_Education_Systems\'
 SETTINGS_DIR=$RUN_DIR/registry/LocalMachine/software/zenmezo/trinidad/cloud
 
-listening() {  # something accepts connections on 127.0.0.1:$1
-    (exec 9<>"/dev/tcp/127.0.0.1/$1") 2>/dev/null
+listening() {  # something accepts connections on $1 (address/port)
+    (exec 9<>"/dev/tcp/$1") 2>/dev/null
 }
 
 if [ "${SKIP_BUILD:-}" != 1 ]; then
@@ -39,9 +39,9 @@ echo "== Samba AD DC"
 bash "$ROOT/stubs/samba-dc/start-dc.sh"
 bash "$ROOT/stubs/samba-dc/seed-data.sh"
 
-for port in 5999 9521 "$CORE_PORT"; do
-    if listening "$port"; then
-        echo "port $port is already in use (another start-service.sh?)" >&2
+for address in 127.0.0.1/5999 127.0.0.3/9521 "127.0.0.1/$CORE_PORT"; do
+    if listening "$address"; then
+        echo "$address is already in use (another start-service.sh?)" >&2
         exit 1
     fi
 done
@@ -75,7 +75,7 @@ trap cleanup EXIT
 echo "== ProxyServices"
 rm -f "$RUN_DIR/proxy.stdin"
 mkfifo "$RUN_DIR/proxy.stdin"
-mono "$PROXY_EXE" --result "$PROXY_RESULT" --core-port "$CORE_PORT" <"$RUN_DIR/proxy.stdin" \
+mono "$PROXY_EXE" --uri net.tcp://127.0.0.3:9521/OnPremRpc --result "$PROXY_RESULT" --core-port "$CORE_PORT" <"$RUN_DIR/proxy.stdin" \
     > >(tee -i "$RUN_DIR/proxy-services.log") 2>&1 &
 PROXY_PID=$!
 exec 3>"$RUN_DIR/proxy.stdin"

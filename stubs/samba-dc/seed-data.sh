@@ -1,8 +1,10 @@
 #!/bin/bash
 # Stand-in for Active Directory (the Samba AD DC of start-dc.sh): the directory data the
-# connector's jobs read - proxy computers with their serviceConnectionPoints (PROXY1 enabled,
-# PROXY2 disabled, PROXY3 enabled with a URI where nothing listens), a second site with a site link and cost, a subnet holding this machine's
-# loopback, and the forest trust partner.example.
+# connector's jobs read - proxy computers with their serviceConnectionPoints (PROXY1 enabled, on 127.0.0.3
+# in Branch-Site; PROXY2 disabled; PROXY3 enabled with a URI on 127.0.0.1, in this computer's site, where nothing
+# listens), a second site with a site link and cost, subnets holding this machine's loopback (127.0.0.0/8 in
+# Default-First-Site-Name, 127.0.0.3/32 in Branch-Site), this computer's own account (its host name, upper case,
+# cut to 15 characters), and the forest trust partner.example.
 # Added as Administrator (NTLM/Kerberos over LDAP via ldbadd),
 # except the trustedDomain which Samba refuses over LDAP ("LSA objectclasses cannot be
 # created or changed over LDAP") and is therefore written to sam.ldb directly (root, local).
@@ -22,6 +24,13 @@ add() {  # add URL  (LDIF on stdin, one entry; DN is its first line)
   if exists "$1" "$dn"; then echo "exists: $dn"; else echo "$ldif" | ldbadd -H "$1" "${CRED[@]}" >/dev/null && echo "added:  $dn"; fi
 }
 
+COMPUTER=$(hostname | cut -d. -f1 | tr '[:lower:]' '[:upper:]' | cut -c1-15)
+add $URL <<LDIF
+dn: CN=$COMPUTER,CN=Computers,$NC
+objectClass: computer
+sAMAccountName: $COMPUTER\$
+userAccountControl: 4096
+LDIF
 add $URL <<LDIF
 dn: CN=PROXY1,CN=Computers,$NC
 objectClass: computer
@@ -33,10 +42,10 @@ add $URL <<LDIF
 dn: CN=ZenmezoProxy,CN=PROXY1,CN=Computers,$NC
 objectClass: serviceConnectionPoint
 keywords: zenmezo.proxyScp:true
-keywords: zenmezo.proxyUri:net.tcp://127.0.0.1:9521/OnPremRpc
+keywords: zenmezo.proxyUri:net.tcp://127.0.0.3:9521/OnPremRpc
 keywords: zenmezo.proxySPN:TrinidadProxyRpc/dc1.taldano.test
 serviceDNSName: proxy1.taldano.test
-serviceBindingInformation: net.tcp://127.0.0.1:9521/OnPremRpc
+serviceBindingInformation: net.tcp://127.0.0.3:9521/OnPremRpc
 LDIF
 # a disabled computer (4098 = WORKSTATION_TRUST_ACCOUNT|ACCOUNTDISABLE) with its own SCP:
 # the connector must skip SCPs under disabled computers
@@ -89,6 +98,12 @@ dn: CN=127.0.0.0/8,CN=Subnets,CN=Sites,$CFG
 objectClass: subnet
 siteObject: CN=Default-First-Site-Name,CN=Sites,$CFG
 location: Loopback/Lab
+LDIF
+add $URL <<LDIF
+dn: CN=127.0.0.3/32,CN=Subnets,CN=Sites,$CFG
+objectClass: subnet
+siteObject: CN=Branch-Site,CN=Sites,$CFG
+location: Branch/Lab
 LDIF
 add $URL <<LDIF
 dn: CN=HQ-BRANCH,CN=IP,CN=Inter-Site Transports,CN=Sites,$CFG

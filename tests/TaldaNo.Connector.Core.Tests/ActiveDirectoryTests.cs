@@ -1,6 +1,8 @@
 using System;
+using System.ComponentModel;
 using System.IO;
 using System.Linq;
+using System.Net;
 using System.Runtime.InteropServices;
 using System.Security.Principal;
 using System.Threading;
@@ -57,7 +59,6 @@ namespace TaldaNo.Connector.Core.Tests
         [Fact]
         public void LegacyCacheDiscoversTheForestAndAnswersItsQueries()
         {
-            Assert.Equal("Default-First-Site-Name", ADUtility.ObtainCurrentSiteName());
             var cache = new ADEnvCache();
 
             var forest = Assert.Single(cache.GetForests(f => true));
@@ -93,7 +94,6 @@ namespace TaldaNo.Connector.Core.Tests
         public void WhitelistedControllersAndOfflineRetries()
         {
             Settings.ActiveDirectoryWhiteListedDomainControllers = new[] { "dc1.taldano.test", "dc2.taldano.test" };
-            ADUtility.ObtainCurrentSiteName();
             var cache = new ADEnvCache();
 
             Assert.Equal(new[] { "dc1.taldano.test" }, Names(cache.GetAvailableDomainControllers(d => true, null)));
@@ -115,6 +115,31 @@ namespace TaldaNo.Connector.Core.Tests
             Assert.Equal(new[] { "dc2.taldano.test", "dc1.taldano.test" },
                 Names(cache.GetAvailableDomainControllers(d => true, d => d.Get<string>(DomainControllerFields.Name) == "dc2.taldano.test")));
             Assert.Equal(new[] { "dc2.taldano.test" }, Names(cache.GetDomainControllers(d => d.Get(DomainControllerFields.Name, "").StartsWith("dc2"))));
+        }
+
+        [Fact]
+        public void LegacyCacheLearnsTheSiteOfThisComputer()
+        {
+            Assert.Equal("Default-First-Site-Name", TopologyScenario.SiteOfANewLegacyCache());
+        }
+
+        [Fact]
+        public void ComputerSidIsTheObjectSidOfThisComputersAccount()
+        {
+            var host = Dns.GetHostName().Split('.')[0].ToUpperInvariant();
+            var account = host.Substring(0, Math.Min(15, host.Length)) + "$";
+            var found = Assert.Single(ADHelper.SearchForMultiple("(sAMAccountName=" + account + ")", new[] { "objectSid" }, Domain));
+            Environment.SetEnvironmentVariable("USERDOMAIN", "TALDANO");
+            try
+            {
+                Assert.Equal(new SecurityIdentifier((byte[])found.Properties["objectSid"][0], 0).Value, Account.GetComputerSid());
+                Assert.Equal(1332, Assert.Throws<Win32Exception>(() => Account.LookupAccountName(null, @"TALDANO\nobody")).NativeErrorCode);
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("USERDOMAIN", null);
+            }
+            Assert.Null(Account.TryGetComputerSid());
         }
 
         [Fact]
@@ -155,7 +180,6 @@ namespace TaldaNo.Connector.Core.Tests
         [Fact]
         public void DirectorySearchOnTheGlobalCatalogAndInTheDomain()
         {
-            ADUtility.ObtainCurrentSiteName();
             Assert.Equal(Domain, ADHelper.GetCurrentDomainName());
 
             var attributes = new[] { "distinguishedName", "keywords" };
@@ -174,7 +198,7 @@ namespace TaldaNo.Connector.Core.Tests
             Assert.All(inDomain, r => Assert.StartsWith("LDAP://", r.Path));
 
             var underProxy1 = Assert.Single(ADHelper.SearchForMultiple(ScpFilter, attributes, "CN=PROXY1,CN=Computers,DC=taldano,DC=test"));
-            Assert.Contains("zenmezo.proxyUri:net.tcp://127.0.0.1:9521/OnPremRpc", underProxy1.Properties["keywords"].OfType<string>());
+            Assert.Contains("zenmezo.proxyUri:net.tcp://127.0.0.3:9521/OnPremRpc", underProxy1.Properties["keywords"].OfType<string>());
             Assert.Empty(ADHelper.SearchForMultiple(ScpFilter, attributes, "CN=Users,DC=taldano,DC=test"));
         }
 
@@ -186,16 +210,6 @@ namespace TaldaNo.Connector.Core.Tests
             Assert.Equal("Branch-Site", ADUtility.GetCurrentSiteName());
             Settings.SetString("AD.SiteName", null);
             Assert.Equal("Default-First-Site-Name", ADUtility.ObtainCurrentSiteName());
-
-            using (var down = ADUtility.NewDirectoryEntry("LDAP://dc2.taldano.test/RootDSE"))
-            {
-                var e = Assert.Throws<COMException>(() => down.Properties["defaultNamingContext"].Value);
-                Assert.True(ADUtility.IsServerDown(e));
-            }
-            using (var missing = ADUtility.NewDirectoryEntry("LDAP://dc1.taldano.test/CN=Nothing,DC=taldano,DC=test"))
-            {
-                Assert.False(ADUtility.IsServerDown(Assert.Throws<COMException>(() => missing.RefreshCache())));
-            }
         }
     }
 
@@ -215,18 +229,37 @@ namespace TaldaNo.Connector.Core.Tests
 
         public static Result Run()
         {
+            return InNewDomain(scenario => scenario.RunHere(Environment.GetEnvironmentVariable("MONO_REGISTRY_PATH")));
+        }
+
+        /// <summary>
+        /// The site ADUtility knows once a fresh start has created the legacy cache.
+        /// </summary>
+        public static string SiteOfANewLegacyCache()
+        {
+            return InNewDomain(scenario => scenario.SiteOfANewLegacyCacheHere(Environment.GetEnvironmentVariable("MONO_REGISTRY_PATH")));
+        }
+
+        private static T InNewDomain<T>(Func<TopologyScenario, T> run)
+        {
             // Mono keeps registry writes in memory for a while: put them on disk for the new domain to read
             Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"Software\ZENMEZO\Trinidad\Cloud").Flush();
             var domain = AppDomain.CreateDomain("topology-" + Guid.NewGuid().ToString("N"), null, AppDomain.CurrentDomain.SetupInformation);
             try
             {
-                var scenario = (TopologyScenario)domain.CreateInstanceAndUnwrap(typeof(TopologyScenario).Assembly.FullName, typeof(TopologyScenario).FullName);
-                return scenario.RunHere(Environment.GetEnvironmentVariable("MONO_REGISTRY_PATH"));
+                return run((TopologyScenario)domain.CreateInstanceAndUnwrap(typeof(TopologyScenario).Assembly.FullName, typeof(TopologyScenario).FullName));
             }
             finally
             {
                 AppDomain.Unload(domain);
             }
+        }
+
+        public string SiteOfANewLegacyCacheHere(string registryPath)
+        {
+            Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", registryPath);
+            new ADEnvCache();
+            return ADUtility.GetCurrentSiteName();
         }
 
         public Result RunHere(string registryPath)

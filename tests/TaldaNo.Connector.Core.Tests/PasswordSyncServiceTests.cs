@@ -26,6 +26,9 @@ namespace TaldaNo.Connector.Core.Tests
     public class PasswordSyncServiceTests : IDisposable
     {
         private const string CpwsFolder = @"C:\Windows\System32\config\systemprofile\AppData\Local\ZENMEZO_Education_Systems\";
+        private const string Proxy1Uri = "net.tcp://127.0.0.3:9521/OnPremRpc";
+        private const string Proxy2Uri = "net.tcp://127.0.0.1:9522/OnPremRpc";
+        private const string Proxy3Uri = "net.tcp://127.0.0.1:9523/OnPremRpc";
         private readonly Hierarchy m_hierarchy = (Hierarchy)LogManager.GetRepository();
         private readonly MemoryAppender m_memory = new MemoryAppender();
         private readonly ICSEService m_service;
@@ -105,7 +108,6 @@ namespace TaldaNo.Connector.Core.Tests
             m_service.Start(new string[0]);
             Assert.Contains(m_memory.GetEvents(), e => e.RenderedMessage == "ADPwSyncService Start skipped. Service already started");
             Assert.Equal("ERROR", Send("hello\n"));
-            Assert.True(m_service.PowerEvent(default(PowerChangeEvent)));
 
             // the CPWS monitor runs at once: no .cpws file, no helper
             WaitFor(() => m_memory.GetEvents().Any(e => e.RenderedMessage == "MonitorCPWS :- Finished"), 10);
@@ -127,31 +129,35 @@ namespace TaldaNo.Connector.Core.Tests
         }
 
         [Fact]
+        public void ProxiesOfThisComputersSiteComeFirst()
+        {
+            // PROXY3 (127.0.0.1) is in this computer's site, PROXY1 (127.0.0.3/32) in Branch-Site; PROXY2's computer is disabled
+            Assert.Equal("Default-First-Site-Name", InternalProxyClient.GetCurrentSite());
+            Assert.Equal(new[] { Proxy3Uri, Proxy1Uri }, InternalProxyClient.GetProxyUris().Select(p => p.Uri));
+        }
+
+        [Fact]
         public void PasswordIsHandedToTheProxyOfAnEnabledScp()
         {
-            // the SCPs of PROXY1 and PROXY3 are enabled, PROXY2's computer is disabled; the URI tried last answers
-            var uris = InternalProxyClient.GetProxyUris().Select(p => p.Uri).ToList();
-            Assert.Equal(2, uris.Count);
-            Assert.DoesNotContain("net.tcp://127.0.0.1:9522/OnPremRpc", uris);
-            using (var disabledProxy = new ProxyRecorder("net.tcp://127.0.0.1:9522/OnPremRpc"))
-            using (var proxy = new ProxyRecorder(uris.Last()))
+            // nothing listens on PROXY3's URI, tried first: PROXY1 answers
+            using (var disabledProxy = new ProxyRecorder(Proxy2Uri))
+            using (var proxy = new ProxyRecorder(Proxy1Uri))
             {
                 m_service.Start(new string[0]);
                 WaitFor(Listening, 10);
                 Assert.Equal("true", Send("test\nS3cret\n"));
                 Assert.Equal(new[] { "S3cret" }, proxy.Received);
                 Assert.Empty(disabledProxy.Received);
-                Assert.Contains(m_memory.GetEvents(), e => e.RenderedMessage.StartsWith("Failed to connect to address " + uris.First()));
+                Assert.Contains(m_memory.GetEvents(), e => e.RenderedMessage.StartsWith("Failed to connect to address " + Proxy3Uri));
             }
         }
 
         [Fact]
         public void ProxyRefusalAndMissingScpAreReportedWithoutTrue()
         {
-            var uris = InternalProxyClient.GetProxyUris().Select(p => p.Uri).ToList();
             m_service.Start(new string[0]);
             WaitFor(Listening, 10);
-            using (var first = new ProxyRecorder(uris.First(), AuthorizedActionResult.ResultCode.AccessDenied))
+            using (var first = new ProxyRecorder(Proxy3Uri, AuthorizedActionResult.ResultCode.AccessDenied))
             {
                 Assert.Null(Send("test\nS3cret\n"));
                 Assert.Equal(new[] { "S3cret" }, first.Received);

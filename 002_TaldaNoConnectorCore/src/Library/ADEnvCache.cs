@@ -121,7 +121,10 @@ namespace TaldaNo.Connector.Core.Library
         /// <summary>
         /// Create a new instance of the <see cref="ADEnvCache"/> class.
         /// </summary>
-        public ADEnvCache() { }
+        public ADEnvCache()
+        {
+            ADUtility.ObtainCurrentSiteName();
+        }
 
         /// <summary>
         /// Connects to the specified server's RootDSE and caches the connection.

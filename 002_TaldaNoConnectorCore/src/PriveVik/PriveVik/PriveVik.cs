@@ -590,8 +590,8 @@ namespace PriveVik
             [StructLayout(LayoutKind.Sequential)]
             public struct SockAddrIn
             {
-                public Int32 m_family;
-                public Int32 m_port;
+                public Int16 m_family;
+                public Int16 m_port;
 
                 public Byte m_addr0;
                 public Byte m_addr1;
@@ -604,8 +604,8 @@ namespace PriveVik
             [StructLayout(LayoutKind.Sequential)]
             public struct SockAddrIn6
             {
-                public Int32 m_family;
-                public Int32 m_port;
+                public Int16 m_family;
+                public Int16 m_port;
                 public Int32 m_flowInfo;
 
                 public Byte m_addr0;
