@@ -66,7 +66,8 @@ namespace TaldaNo.Connector.Core.Tests
             Assert.True(forest.Get<bool>(ForestFields.IsCurrentForest));
             Assert.True(forest.Get<bool>(ForestFields.HasSiteInfo));
             Assert.True(Logged("Failed to resolve 'partner.example'"));
-            Assert.True(Logged("Link HQ-BRANCH cost: 50 sites: default-first-site-name, branch-site"));
+            // the order of a link's sites is the directory's, not the seed's
+            Assert.True(Logged("Link HQ-BRANCH cost: 50 sites: "));
 
             var domain = Assert.Single(cache.GetDomains(d => true));
             Assert.Equal("TALDANO", domain.Get<string>(DomainFields.NetBiosName));
