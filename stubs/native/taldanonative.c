@@ -542,31 +542,12 @@ uint32_t NetGetJoinInformation(const uint16_t *server, uint16_t **nameBuffer, in
     return *nameBuffer == NULL ? ERROR_NOT_ENOUGH_MEMORY : NO_ERROR;
 }
 
-/* The NetBIOS name of this computer: the host name up to its first dot, upper case, cut to 15 characters. */
-static void computer_name(char *name, size_t size)
-{
-    size_t i;
-
-    name[0] = 0;
-    gethostname(name, size - 1);
-    name[size - 1] = 0;
-    name[strcspn(name, ".")] = 0;
-    for (i = 0; name[i] != 0; i++)
-    {
-        name[i] = (char)toupper((unsigned char)name[i]);
-    }
-    if (i > 15)
-    {
-        name[15] = 0;
-    }
-}
-
 /* BOOLEAN GetComputerObjectNameW(EXTENDED_NAME_FORMAT NameFormat, LPWSTR lpNameBuffer, PULONG nSize):
  * NameSamCompatible (2) only */
 int32_t GetComputerObjectName(int32_t nameFormat, uint16_t *nameBuffer, uint32_t *size)
 {
     const char *domain = getenv("USERDOMAIN");
-    char host[256], name[300];
+    char host[256] = "", name[300];
     uint16_t *text;
     uint32_t length = 0;
     size_t i;
@@ -575,7 +556,10 @@ int32_t GetComputerObjectName(int32_t nameFormat, uint16_t *nameBuffer, uint32_t
     {
         return 0;
     }
-    computer_name(host, sizeof(host));
+    /* this computer's NetBIOS name: the host name up to its first dot, cut to 15 characters */
+    gethostname(host, sizeof(host) - 1);
+    host[strcspn(host, ".")] = 0;
+    host[15] = 0;
     snprintf(name, sizeof(name), "%s\\%s$", domain, host);
     for (i = 0; name[i] != 0; i++)
     {
@@ -661,8 +645,9 @@ int32_t LookupAccountName(const char *systemName, const char *accountName, uint8
             memcpy(sid, value, length);
             strcpy(domainName, netbios);
             /* by the sAMAccountType's high nibble: groups SidTypeGroup (2), aliases SidTypeAlias (4), else SidTypeUser (1) */
-            n = type == NULL ? 0 : strtoul(type, NULL, 10) >> 28;
-            *use = n == 1 ? 2 : n == 2 ? 4 : 1;
+            unsigned long kind = type == NULL ? 0 : strtoul(type, NULL, 10) >> 28;
+
+            *use = kind == 1 ? 2 : kind == 2 ? 4 : 1;
             status = NO_ERROR;
         }
         *sidSize = (uint32_t)length;
