@@ -129,6 +129,32 @@ namespace TaldaNo.Connector.Core.Tests
         }
 
         [Fact]
+        public void ClosingTheListenerEndsMainQuietly()
+        {
+            var service = new NetworkService();
+            Exception escaped = null;
+            var thread = new Thread(() =>
+            {
+                try
+                {
+                    service.main();
+                }
+                catch (Exception e)
+                {
+                    escaped = e;
+                }
+            });
+            thread.Start();
+            WaitFor(Listening, 10);
+            Assert.True(Listening());
+
+            service.Close();
+            Assert.True(thread.Join(TimeSpan.FromSeconds(10)));
+            Assert.Null(escaped);
+            Assert.False(Listening());
+        }
+
+        [Fact]
         public void ProxiesOfThisComputersSiteComeFirst()
         {
             // PROXY3 (127.0.0.1) is in this computer's site, PROXY1 (127.0.0.3/32) in Branch-Site; PROXY2's computer is disabled

@@ -709,7 +709,7 @@ namespace PriveVik
                     Thread.Sleep(new TimeSpan(0, 0, 30));
                     main();
                 }
-                else
+                else if (Running)
                     throw;
             }
         }
