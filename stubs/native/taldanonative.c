@@ -114,6 +114,8 @@ static LDAP *directory_open(const char *host)
     }
     ldap_set_option(ld, LDAP_OPT_PROTOCOL_VERSION, &version);
     ldap_set_option(ld, LDAP_OPT_REFERRALS, LDAP_OPT_OFF);
+    /* Mono's runtime signals interrupt the wait for the server's answer (EINTR): wait again, not "server down" */
+    ldap_set_option(ld, LDAP_OPT_RESTART, LDAP_OPT_ON);
     ldap_set_option(ld, LDAP_OPT_NETWORK_TIMEOUT, &timeout);
     ldap_set_option(ld, LDAP_OPT_TIMEOUT, &timeout);
     if (ldap_sasl_bind_s(ld, NULL, LDAP_SASL_SIMPLE, &anonymous, NULL, NULL, NULL) != LDAP_SUCCESS)
