@@ -207,11 +207,17 @@ namespace TaldaNo.Connector.Core.Tests
             Assert.Empty(Logged("Secure.Ext").Skip(1));
             m_hierarchy.Root.Level = Level.All;
 
+            // a plain message is logged as it is, braces and all
+            log.SecureDebug("{\"id\":1}");
+            Assert.Equal("{\"id\":1}", Logged("Secure.Ext").Last());
+
             var session = new SessionLogger(LogManager.GetLogger("Session"), "s-42");
             session.InfoFormat("step {0}", 1);
             session.Debug((object)"literal {0} kept");
             session.Warn("failed", new Exception("boom"));
             Assert.Equal(new[] { "(s-42) step 1", "(s-42) literal {0} kept", "(s-42) failed" }, Logged("Session"));
+            session.Debug("{\"id\":1}");
+            Assert.Equal("(s-42) {\"id\":1}", Logged("Session").Last());
 
             using (var writer = new Log4NetStreamWriter(LogManager.GetLogger("Console")))
             {

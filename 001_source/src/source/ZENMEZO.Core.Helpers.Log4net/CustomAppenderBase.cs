@@ -20,6 +20,11 @@ namespace ZENMEZO.Core.Helpers.Log4net
         private bool m_disposed;
 
         /// <summary>
+        /// Gets or sets a flag whether the layout header has been output
+        /// </summary>
+        private bool m_headerWritten;
+
+        /// <summary>
         /// Additional properties to insert during appending
         /// </summary>
         /// <param name="loggingEvent"></param>
@@ -56,9 +61,10 @@ namespace ZENMEZO.Core.Helpers.Log4net
 
                 using (var writer = new StringWriter(CultureInfo.InvariantCulture))
                 {
-                    if (Layout.Header != null)
+                    if (Layout.Header != null && !m_headerWritten)
                     {
                         writer.Write(Layout.Header);
+                        m_headerWritten = true;
                     }
                     RenderLoggingEvent(writer, loggingEvent);
                     Output(loggingEvent.Level, writer.ToString());

@@ -94,7 +94,7 @@ namespace ZENMEZO.Core.Helpers.Log4net
         {
             if (logger.IsDebugEnabled)
             {
-                LogManager.GetLogger("Secure." + logger.Logger.Name).DebugFormat(message);
+                LogManager.GetLogger("Secure." + logger.Logger.Name).Debug(message);
             }
         }
 
@@ -121,7 +121,7 @@ namespace ZENMEZO.Core.Helpers.Log4net
         {
             if (logger.IsErrorEnabled)
             {
-                LogManager.GetLogger("Secure." + logger.Logger.Name).ErrorFormat(message);
+                LogManager.GetLogger("Secure." + logger.Logger.Name).Error(message);
             }
         }
 
@@ -148,7 +148,7 @@ namespace ZENMEZO.Core.Helpers.Log4net
         {
             if (logger.IsInfoEnabled)
             {
-                LogManager.GetLogger("Secure." + logger.Logger.Name).InfoFormat(message);
+                LogManager.GetLogger("Secure." + logger.Logger.Name).Info(message);
             }
         }
 
@@ -175,7 +175,7 @@ namespace ZENMEZO.Core.Helpers.Log4net
         {
             if (logger.IsWarnEnabled)
             {
-                LogManager.GetLogger("Secure." + logger.Logger.Name).WarnFormat(message);
+                LogManager.GetLogger("Secure." + logger.Logger.Name).Warn(message);
             }
         }
 
@@ -243,7 +243,7 @@ namespace ZENMEZO.Core.Helpers.Log4net
         {
             if (logger.IsErrorEnabled)
             {
-                LogManager.GetLogger("Verbose." + logger.Logger.Name).ErrorFormat(message);
+                LogManager.GetLogger("Verbose." + logger.Logger.Name).Error(message);
             }
         }
 
@@ -270,7 +270,7 @@ namespace ZENMEZO.Core.Helpers.Log4net
         {
             if (logger.IsInfoEnabled)
             {
-                LogManager.GetLogger("Verbose." + logger.Logger.Name).InfoFormat(message);
+                LogManager.GetLogger("Verbose." + logger.Logger.Name).Info(message);
             }
         }
 
@@ -297,7 +297,7 @@ namespace ZENMEZO.Core.Helpers.Log4net
         {
             if (logger.IsWarnEnabled)
             {
-                LogManager.GetLogger("Verbose." + logger.Logger.Name).WarnFormat(message);
+                LogManager.GetLogger("Verbose." + logger.Logger.Name).Warn(message);
             }
         }
 

@@ -67,7 +67,7 @@ namespace ZENMEZO.Core.Helpers.Log4net
         /// <param name="message"></param>
         public void Debug(string message)
         {
-            DebugFormat(message);
+            DebugFormat("{0}", message);
         }
 
         /// <summary>
@@ -86,7 +86,7 @@ namespace ZENMEZO.Core.Helpers.Log4net
         /// <param name="message"></param>
         public void Error(string message)
         {
-            ErrorFormat(message);
+            ErrorFormat("{0}", message);
         }
 
         /// <summary>
@@ -130,7 +130,7 @@ namespace ZENMEZO.Core.Helpers.Log4net
         /// <param name="message"></param>
         public void Info(string message)
         {
-            InfoFormat(message);
+            InfoFormat("{0}", message);
         }
 
         /// <summary>
@@ -149,7 +149,7 @@ namespace ZENMEZO.Core.Helpers.Log4net
         /// <param name="message"></param>
         public void VerboseDebug(string message)
         {
-            VerboseDebugFormat(message);
+            VerboseDebugFormat("{0}", message);
         }
 
         /// <summary>
@@ -198,7 +198,7 @@ namespace ZENMEZO.Core.Helpers.Log4net
         /// <param name="message"></param>
         public void Warn(string message)
         {
-            WarnFormat(message);
+            WarnFormat("{0}", message);
         }
 
         /// <summary>
