@@ -23,26 +23,30 @@ namespace TaldaNo.Connector.Core.Library
         private static readonly ILog s_logger = LogManager.GetLogger("ADUtility");
         private static string s_siteName = null;
         private static IADEnvManager s_iADEnvManager = null;
+        private static readonly object s_environmentLock = new object();
 
         public static IADEnvManager Environment
         {
             get
             {
-                if (s_iADEnvManager == null)
+                lock (s_environmentLock)
                 {
-                    bool useLegacyADEnvCache = UseLegacyADEnvCache();
-                    s_logger.DebugFormat("useLegacyADEnvCache={0}", useLegacyADEnvCache);
-                    if (useLegacyADEnvCache)
+                    if (s_iADEnvManager == null)
                     {
-                        s_iADEnvManager = new ADEnvCache();
+                        bool useLegacyADEnvCache = UseLegacyADEnvCache();
+                        s_logger.DebugFormat("useLegacyADEnvCache={0}", useLegacyADEnvCache);
+                        if (useLegacyADEnvCache)
+                        {
+                            s_iADEnvManager = new ADEnvCache();
+                        }
+                        else
+                        {
+                            s_iADEnvManager = new ADEnvManager();
+                        }
                     }
-                    else
-                    {
-                        s_iADEnvManager = new ADEnvManager();
-                    }
+
+                    return s_iADEnvManager;
                 }
-                
-                return s_iADEnvManager;
             }
         }
 

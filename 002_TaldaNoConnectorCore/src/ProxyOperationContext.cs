@@ -158,7 +158,7 @@ namespace TaldaNo.Connector.Core.Library
                     {
                         IEnumerable<TOutput> result = null;
 
-                        currentContext.Run(() => result = selector(v), linkedTokenSource.Token);
+                        currentContext.Run(() => result = selector(v).ToList(), linkedTokenSource.Token);
 
                         return result;
                     });
@@ -190,7 +190,8 @@ namespace TaldaNo.Connector.Core.Library
             ProxyOperationContext newContext = new ProxyOperationContext()
             {
                 CancellationToken = cancelToken,
-                ExpiryTime = ExpiryTime
+                ExpiryTime = ExpiryTime,
+                AllowedTimeToRun = AllowedTimeToRun
             };
 
             ThreadContext.Set(CURRENT_KEY, newContext);

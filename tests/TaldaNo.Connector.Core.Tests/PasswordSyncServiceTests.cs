@@ -181,6 +181,9 @@ namespace TaldaNo.Connector.Core.Tests
         [Fact]
         public void ProxyRefusalAndMissingScpAreReportedWithoutTrue()
         {
+            // no proxy listens: the failure of the last one is reported, not swallowed
+            Assert.Throws<ProxyClientException>(() => InternalProxyClient.ExecuteCall<IInternalProxy>(channel => channel.SendDataToConnector("S3cret")));
+
             m_service.Start(new string[0]);
             WaitFor(Listening, 10);
             using (var first = new ProxyRecorder(Proxy3Uri, AuthorizedActionResult.ResultCode.AccessDenied))

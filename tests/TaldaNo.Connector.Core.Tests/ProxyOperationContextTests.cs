@@ -80,6 +80,9 @@ namespace TaldaNo.Connector.Core.Tests
             Thread.Sleep(1200);
             Assert.InRange(ProxyOperationContext.PercentageTimeRan(), 55, 99);
             Assert.True(ProxyOperationContext.TimeThresholdPassed(50));
+            bool passedInTask = false;
+            ProxyOperationContext.StartTask(() => passedInTask = ProxyOperationContext.TimeThresholdPassed(50), CancellationToken.None).Wait();
+            Assert.True(passedInTask, "work started late in the operation sees the time already used");
             Assert.True(context.CancellationToken.WaitHandle.WaitOne(3000));
 
             context.SetExpiryTimeout(-1);

@@ -839,7 +839,7 @@ namespace TaldaNo.Connector.Core.Library
         {
             try
             {
-                directoryEntry.Dispose();
+                directoryEntry?.Dispose();
             }
             catch (Exception ex)
             {
@@ -978,6 +978,7 @@ namespace TaldaNo.Connector.Core.Library
         {
             string dcName = null;
             DataEntity dcInfo = new DataEntity();
+            System.DirectoryServices.DirectoryEntry rootDSE = null;
             try
             {
                 dcName = dc.Name;
@@ -987,22 +988,25 @@ namespace TaldaNo.Connector.Core.Library
                 dcInfo.Set(DomainControllerFields.SiteName, dc.SiteName);
                 dcInfo.Set(DomainControllerFields.IsGC, dc.IsGlobalCatalog());
 
-                var rootDSE = ADUtility.NewDirectoryEntry("LDAP://" + dcName + "/" + "RootDSE");
+                rootDSE = ADUtility.NewDirectoryEntry("LDAP://" + dcName + "/" + "RootDSE");
                 UpdateDomainControllerInfo(dcInfo, rootDSE, cancelToken);
             }
             catch (COMException e)
             {
                 s_logger.InfoFormat("Cannot bind to domain controller {0}: {1}", dcName, e);
+                SafeDispose(rootDSE);
                 MarkDomainControllerOffline(dcInfo);
             }
             catch (ActiveDirectoryServerDownException e)
             {
                 s_logger.InfoFormat("Domain controller {0} is down: {1}", dcName, e);
+                SafeDispose(rootDSE);
                 MarkDomainControllerOffline(dcInfo);
             }
             catch (Exception ex)
             {
                 s_logger.WarnFormat("Failed to update information from domain controller {0}: {1}", dcName, ex);
+                SafeDispose(rootDSE);
                 MarkDomainControllerOffline(dcInfo);
             }
         }
@@ -1482,17 +1486,19 @@ namespace TaldaNo.Connector.Core.Library
                 {
                     s_logger.DebugFormat("Including desiredDomainController: {0}", server);
 
+                    System.DirectoryServices.DirectoryEntry rootDSE = null;
                     try
                     {
                         if (!string.IsNullOrWhiteSpace(server))
                         {
-                            var rootDSE = ADUtility.NewDirectoryEntry("LDAP://" + server + "/RootDSE");
+                            rootDSE = ADUtility.NewDirectoryEntry("LDAP://" + server + "/RootDSE");
                             UpdateDomainControllerInfo(rootDSE, cancelToken);
                         }
                     }
                     catch (Exception ex)
                     {
                         s_logger.WarnFormat("Failed to update DC '{0}' from registry: {1}", server, ex);
+                        SafeDispose(rootDSE);
                     }
                 }
             }

@@ -1015,6 +1015,8 @@ namespace TaldaNo.Connector.Core.Library
             // cleanup
             Marshal.FreeCoTaskMem(EunmanagedOptionList);
             Marshal.FreeCoTaskMem(EunmanagedOptionCombo);
+            Marshal.FreeHGlobal(optionList[1].m_Value.m_StringPtr);
+            Marshal.FreeHGlobal(optionList[2].m_Value.m_StringPtr);
             return ok;
         }
 

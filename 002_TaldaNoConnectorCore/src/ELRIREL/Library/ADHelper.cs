@@ -150,7 +150,7 @@ namespace TaldaNo.Connector.Core.Library
                         option.SearchRootDN = namingContext;
                     }
 
-                    result = result.Concat(searchOption.SearchFromDomainController("DOMAIN " + fqdn, SearchProtocol.Ldap, dcInfo => IsDomainControllerInDomain(dcInfo, fqdn)));
+                    result = result.Concat(option.SearchFromDomainController("DOMAIN " + fqdn, SearchProtocol.Ldap, dcInfo => IsDomainControllerInDomain(dcInfo, fqdn)));
 
                     if (Settings.GetBool("AD.SearchGcWhenDomainNameIsSpecified", false))
                     {
@@ -356,6 +356,7 @@ namespace TaldaNo.Connector.Core.Library
             {
                 if (searcher != null)
                 {
+                    searcher.SearchRoot.Dispose();
                     searcher.Dispose();
                     searcher = null;
                 }

@@ -95,7 +95,7 @@ namespace PriveVik
             AuthorizedActionResult actionResult;
 
             WindowsImpersonationContext newcontext = null;
-            IEnumerable<ProxyInfo> proxyInfos = GetProxyUris();
+            IEnumerable<ProxyInfo> proxyInfos = GetProxyUris().ToList();
             if (impersonate != null)
             {
                 newcontext = impersonate.Impersonate();

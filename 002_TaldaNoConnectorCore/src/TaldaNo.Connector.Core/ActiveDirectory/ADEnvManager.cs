@@ -1,5 +1,6 @@
 using ZENMEZO.Core.Helpers.Log4net;
 using TaldaNo.Connector.Core.Data;
+using TaldaNo.Connector.Core.Interfaces;
 using log4net;
 using System;
 using System.Collections.Concurrent;
@@ -283,6 +284,11 @@ namespace TaldaNo.Connector.Core.Library
                     // logging and swallowing the exception here because otherwise it does not get logged properly due to the fact that
                     // this is on a backend thread.
                     s_logger.WarnFormat("Unexpected exception caught and swallowed in ADEnvManager.Update. Update might be incomplete: {0}", e);
+                    if (m_adTopologyCache == null)
+                    {
+                        // nothing discovered yet: answer from an empty topology, as a discovery that finds nothing does
+                        m_adTopologyCache = new ADTopologyCache(new EnvironmentInfo { Forests = new List<ForestInfo>() }, cancelToken);
+                    }
                 }
             }
 

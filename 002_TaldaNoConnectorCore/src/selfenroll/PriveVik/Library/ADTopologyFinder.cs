@@ -143,7 +143,7 @@ namespace TaldaNo.Connector.Core.Library
             s_logger.DebugFormat("FindFromDomainByServerlessBinding: domain '{0}'", domain.Name);
             try
             {
-                var rootDSEPath = ADUtility.NewDirectoryEntryWithoutServerBind("LDAP://" + domain.Name + "/RootDSE");
+                using var rootDSEPath = ADUtility.NewDirectoryEntryWithoutServerBind("LDAP://" + domain.Name + "/RootDSE");
                 var controllerInfo = GetControllerInfo(rootDSEPath);
                 lock (domainInfo.Controllers)
                 {
@@ -460,8 +460,10 @@ namespace TaldaNo.Connector.Core.Library
                 }
 
                 var forestName = m_pendingForestNames.Dequeue();
-                m_visitedForests.Add(forestName);
-                forestInfos.Add(GetForestInfo(forestName));
+                if (m_visitedForests.Add(forestName))
+                {
+                    forestInfos.Add(GetForestInfo(forestName));
+                }
             }
 
             // sort forests; current forest always sort to the first
