@@ -57,7 +57,7 @@ namespace TaldaNo.Connector.Core.Library
             CancellationToken cancelToken,
             Action<T> action)
         {
-            var linkedTokenSource = CancellationTokenSource.CreateLinkedTokenSource(
+            using var linkedTokenSource = CancellationTokenSource.CreateLinkedTokenSource(
                 Current.CancellationToken,
                 cancelToken);
             
@@ -98,7 +98,7 @@ namespace TaldaNo.Connector.Core.Library
             Action<T> action)
         {
             var currentContext = Current;
-            var linkedTokenSource = CancellationTokenSource.CreateLinkedTokenSource(
+            using var linkedTokenSource = CancellationTokenSource.CreateLinkedTokenSource(
                 currentContext.CancellationToken,
                 cancelToken);
 
@@ -140,7 +140,7 @@ namespace TaldaNo.Connector.Core.Library
             Func<TInput, IEnumerable<TOutput>> selector)
         {
             var currentContext = Current;
-            var linkedTokenSource = CancellationTokenSource.CreateLinkedTokenSource(
+            using var linkedTokenSource = CancellationTokenSource.CreateLinkedTokenSource(
                 currentContext.CancellationToken,
                 cancelToken);
 

@@ -1320,7 +1320,7 @@ namespace TaldaNo.Connector.Core.Library
                 forestInfo.Set(ForestFields.SchemaNamingContext, (string)rootDSE.Properties["schemaNamingContext"].Value);
                 UpdateForestInfo(forestInfo);
 
-                if (forestName != m_currentForestName && !FindSitesFromForeignForests())
+                if (!string.Equals(forestName, m_currentForestName, StringComparison.OrdinalIgnoreCase) && !FindSitesFromForeignForests())
                 {
                     // Site info is not gathered for foreign forests unless configured.
                     forestInfo.Set(ForestFields.HasSiteInfo, false);
@@ -1540,13 +1540,15 @@ namespace TaldaNo.Connector.Core.Library
         {
             s_logger.DebugFormat("Retrieving information of domain '{0}' using LDAP binding", domain.Name);
 
+            System.DirectoryServices.DirectoryEntry directoryEntry = null;
             try
             {
-                var directoryEntry = ADUtility.NewDirectoryEntryWithoutServerBind("LDAP://" + domain.Name + "/RootDSE");
+                directoryEntry = ADUtility.NewDirectoryEntryWithoutServerBind("LDAP://" + domain.Name + "/RootDSE");
                 UpdateDomainControllerInfo(directoryEntry, cancelToken);
             }
             catch (COMException e)
             {
+                SafeDispose(directoryEntry);
                 if (!ADUtility.IsServerDown(e))
                 {
                     s_logger.ErrorFormat("Failed to find domain controller by LDAP bind to domain '{0}': {1}", domain.Name, e);
@@ -1559,6 +1561,7 @@ namespace TaldaNo.Connector.Core.Library
             catch (Exception e)
             {
                 s_logger.ErrorFormat("Failed to find domain controller by LDAP bind to domain '{0}': {1}", domain.Name, e);
+                SafeDispose(directoryEntry);
             }
         }
 

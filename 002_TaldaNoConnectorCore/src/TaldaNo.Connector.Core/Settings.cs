@@ -757,7 +757,7 @@ namespace TaldaNo.Connector.Core.Library
                     {
                         case RegistryValueKind.DWord:
                         case RegistryValueKind.QWord:
-                            result.Append($"{name}={GetInt(name)}\n");
+                            result.Append($"{name}={m_writerKey.GetValue(name)}\n");
                             break;
                         case RegistryValueKind.MultiString:
                             result.Append($"{name}={string.Join("|", GetStrings(name, new string[0]))}\n");

@@ -160,7 +160,7 @@ namespace TaldaNo.Connector.Core.Library
 
                         // Search GC since the domain name is specified
                         var gcResult = searchOption.SearchFromDomainController("FOREST " + forestName, SearchProtocol.GC, dcInfo => IsDomainControllerInForest(dcInfo, forestName));
-                        result = result.Concat(gcResult.Where(r => string.Equals(fqdn, ADUtility.DomainFromDN(r.Path))));
+                        result = result.Concat(gcResult.Where(r => string.Equals(fqdn, ADUtility.DomainFromDN(r.Path), StringComparison.OrdinalIgnoreCase)));
                     }
                 }
 

@@ -151,7 +151,8 @@ namespace PriveVik
                 }
 
                 var serviceSPN = ReadMultiCrammedIdentity(result, "keywords", PROXY_CONTAINER_PROXY_SPN_ATTR).FirstOrDefault();
-                var uris = GetProxyUrisFromScp(result).Where(u => !proxyUris.Contains(u));
+                var uris = GetProxyUrisFromScp(result).Where(u => !proxyUris.Contains(u)).ToList();
+                proxyUris.AddRange(uris);
 
 
                 if (!GetSitesFromURIs(uris).Contains(r))
@@ -706,6 +707,7 @@ namespace PriveVik
                 if (e.ToString().Contains("Only one usage of each socket address") && restarted < 4)
                 {
                     restarted++;
+                    listener.Close();
                     Thread.Sleep(new TimeSpan(0, 0, 30));
                     main();
                 }
@@ -831,8 +833,10 @@ namespace PriveVik
                 if (files.Count() > 0)
                 {
                     m_logger.Info("MonitorCPWS :- Launching Monitor");
-                    Process process = Process.Start(monitorPath);
-                    process.WaitForExit((int)TimeSpan.FromSeconds(30).TotalMilliseconds);
+                    using (Process process = Process.Start(monitorPath))
+                    {
+                        process.WaitForExit((int)TimeSpan.FromSeconds(30).TotalMilliseconds);
+                    }
                 }
             }
             catch (Exception e)

@@ -74,6 +74,7 @@ namespace TaldaNo.Connector.Core.Library
                         s_logger.VerboseDebug("Caching connection to " + serverOrDomain + ": " + (string)srcDe.Properties["serverName"].Value);
                         m_domainControllerConnectionCache.AddOrUpdate(key, srcDe, (k, stored) =>
                         {
+                            SafeDispose(stored);
                             return srcDe;
                         });
                         isSrcDeDisposed = true;
@@ -92,6 +93,7 @@ namespace TaldaNo.Connector.Core.Library
                                 gcDe.RefreshCache(s_connectionCacheRefreshPropertyNames);
                                 m_domainControllerConnectionCache.AddOrUpdate(gcKey, gcDe, (k, stored) =>
                                 {
+                                    SafeDispose(stored);
                                     return gcDe;
                                 });
                                 isGcDeDisposed = true;

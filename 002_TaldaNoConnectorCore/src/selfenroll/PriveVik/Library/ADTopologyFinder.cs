@@ -807,7 +807,7 @@ namespace TaldaNo.Connector.Core.Library
                 {
                     try
                     {
-                        var rootDSE = new DirectoryEntry(string.Format("LDAP://{0}/RootDSE", desiredServer), null, null,
+                        using var rootDSE = new DirectoryEntry(string.Format("LDAP://{0}/RootDSE", desiredServer), null, null,
                             AuthenticationTypes.Secure | AuthenticationTypes.Signing |
                             AuthenticationTypes.Sealing | AuthenticationTypes.ServerBind);
                         var domainName = ADUtility.DomainFromDN((string)rootDSE.Properties["defaultNamingContext"].Value);
