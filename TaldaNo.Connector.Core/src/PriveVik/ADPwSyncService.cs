@@ -24,23 +24,6 @@ using TaldaNo.Connector.Core.Library;
 using System.Runtime.Serialization;
 using PriveVik.Properties;
 
-namespace TaldaNo.Connector.Core.Library
-{
-
-    public class SiteNameErrorEvent : HealthEvent
-    {
-        public SiteNameErrorEvent()
-        {
-            MessageID = "_I18N_Connector_AD_Health_SiteNameError";
-        }
-
-        public override string GetRegistrationId()
-        {
-            return "SiteNameErrorEventRegistrationId";
-        }
-    }
-
-}
 namespace PriveVik
 {
 
