@@ -48,7 +48,7 @@ namespace PriveVik
 
     public static class InternalProxyClient
     {
-        private static readonly ILog m_logger = LogManager.GetLogger("InternalProxyClient");
+        private static readonly ILog s_logger = LogManager.GetLogger("InternalProxyClient");
 
 
         private const string PROXY_LOCATOR_ATTR = "zenmezo.proxyUri";
@@ -74,7 +74,7 @@ namespace PriveVik
 
         private static AuthorizedActionResult ExecuteCall<T>(Func<T, AuthorizedActionResult> action, WindowsIdentity impersonate) where T : class, IPingable
         {
-            m_logger.Debug("ExecuteCall");
+            s_logger.Debug("ExecuteCall");
             AuthorizedActionResult actionResult;
 
             WindowsImpersonationContext newcontext = null;
@@ -104,33 +104,33 @@ namespace PriveVik
 
         public static IEnumerable<ProxyInfo> GetProxyUris()
         {
-            m_logger.Debug("GetProxyUris");
+            s_logger.Debug("GetProxyUris");
             var proxyUris = new List<string>();
             List<ProxyInfo> proxyInfos = new List<ProxyInfo>();
             var searchAttrValue = string.Format("{0}:true", PROXY_CONTAINER_ATTR);
             var foundScp = false;
-            var r = GetCurrentSite();
+            var currentSite = GetCurrentSite();
             var searchFilter = string.Format("(&(objectCategory=serviceConnectionPoint)(keywords={0}))", searchAttrValue);
 
-            m_logger.Debug("Start Search");
+            s_logger.Debug("Start Search");
             foreach (var result in ADHelper.SearchForMultiple(searchFilter, new[] { "distinguishedName", "keywords" }))
             {
-                m_logger.Debug("In Search Loop");
+                s_logger.Debug("In Search Loop");
 
                 //Check if parent of SCP is disabled or not.
                 try
                 {
                     var adEntry = result.GetDirectoryEntry();
                     var parent = adEntry.Parent;
-                    var datb = (UserAccountControl)parent.Properties["userAccountControl"].Value;
-                    if (datb.HasFlag(UserAccountControl.ADS_UF_ACCOUNTDISABLE))
+                    var userAccountControl = (UserAccountControl)parent.Properties["userAccountControl"].Value;
+                    if (userAccountControl.HasFlag(UserAccountControl.ADS_UF_ACCOUNTDISABLE))
                     {
                         continue;
                     }
                 }
                 catch (Exception e)
                 {
-                    m_logger.ErrorFormat("Failed to get computer's UserAccountControl property. Exception: {0}", e);                   
+                    s_logger.ErrorFormat("Failed to get computer's UserAccountControl property. Exception: {0}", e);                   
                 }
 
                 var serviceSPN = ReadMultiCrammedIdentity(result, "keywords", PROXY_CONTAINER_PROXY_SPN_ATTR).FirstOrDefault();
@@ -138,7 +138,7 @@ namespace PriveVik
                 proxyUris.AddRange(uris);
 
 
-                if (!GetSitesFromURIs(uris).Contains(r))
+                if (!GetSitesFromURIs(uris).Contains(currentSite))
                 {
                     proxyInfos.AddRange(uris.Select(uri => ProxyInfo.Create(uri, serviceSPN)));
 
@@ -174,25 +174,25 @@ namespace PriveVik
 
         private static IEnumerable<string> GetProxyUrisFromScp(SearchResult result)
         {
-            m_logger.Debug("GetProxyUrisFromScp");
+            s_logger.Debug("GetProxyUrisFromScp");
             IEnumerable<string> adServiceConnectionPoint;
             try
             {
-                m_logger.DebugFormat("Get proxy URI from scp: {0}", result.Path);
+                s_logger.DebugFormat("Get proxy URI from scp: {0}", result.Path);
                 adServiceConnectionPoint = ReadMultiCrammedIdentity(result, "keywords", PROXY_LOCATOR_ATTR);
                 var count = adServiceConnectionPoint.Count();
-                m_logger.Info("GetProxyUrisFromScp count " + count);
+                s_logger.Info("GetProxyUrisFromScp count " + count);
                 foreach (var item in adServiceConnectionPoint)
                 {
                     
-                m_logger.Info(item);
+                s_logger.Info(item);
                 }
             }
 
             
             catch (Exception ex)
             {
-                m_logger.WarnFormat("Failed to get proxy URI: {0}", ex);
+                s_logger.WarnFormat("Failed to get proxy URI: {0}", ex);
                 adServiceConnectionPoint = Enumerable.Empty<string>();
             }
 
@@ -218,7 +218,7 @@ namespace PriveVik
 
                     if (temp == null || temp.Code != AuthorizedActionResult.ResultCode.Successful)
                     {
-                        if (temp != null) m_logger.Debug ("authorizedActionResult Code:" + temp.Code + ", Message: " +temp.Message);
+                        if (temp != null) s_logger.Debug ("authorizedActionResult Code:" + temp.Code + ", Message: " +temp.Message);
                         HandleAuthorizedActionResult(temp == null ? AuthorizedActionResult.ResultCode.ActionFailed : temp.Code);
                     }
                     else
@@ -256,7 +256,7 @@ namespace PriveVik
                 return true;
             }
 
-            m_logger.WarnFormat("Failed to connect to address {0} with spn {1}.\nDetails: {2}", proxyInfo.Uri, proxyInfo.Spn ?? "null", endpointNotFoundException);
+            s_logger.WarnFormat("Failed to connect to address {0} with spn {1}.\nDetails: {2}", proxyInfo.Uri, proxyInfo.Spn ?? "null", endpointNotFoundException);
             return false;
         }
 
@@ -295,7 +295,7 @@ namespace PriveVik
 
         private static List<string> ReadMultiCrammedIdentity(SearchResult adComputer, string attributeName, string crammedAttributeName)
         {
-            m_logger.Debug("ReadMultiCrammedIdentity");
+            s_logger.Debug("ReadMultiCrammedIdentity");
             var identities = new List<string>();
             if (adComputer.Properties.Contains(attributeName))
             {
@@ -324,9 +324,9 @@ namespace PriveVik
                     }
                 }
             }
-            foreach (string temp in identities)
+            foreach (string identity in identities)
             {
-                m_logger.Debug("ReadMultiCrammedIdentity Items " + temp);
+                s_logger.Debug("ReadMultiCrammedIdentity Items " + identity);
             }
             return identities;
         }
@@ -410,7 +410,7 @@ namespace PriveVik
                 }
                 catch (Exception ex)
                 {
-                    m_logger.DebugFormat("Failed to parse hostname for {0}. Exception: {1}", uri, ex);
+                    s_logger.DebugFormat("Failed to parse hostname for {0}. Exception: {1}", uri, ex);
                     return null;
                 }
             })
@@ -424,7 +424,7 @@ namespace PriveVik
                 }
                 catch (Exception ex)
                 {
-                    m_logger.DebugFormat("Failed to get site infomation for {0}. Exception: {1}", hostname, ex);
+                    s_logger.DebugFormat("Failed to get site infomation for {0}. Exception: {1}", hostname, ex);
                     return Enumerable.Empty<string>();
                 }
             }).Distinct().ToList();
@@ -435,7 +435,7 @@ namespace PriveVik
         public static string GetCurrentSite()
         {
             
-            m_logger.Debug("GetCurrentSite");
+            s_logger.Debug("GetCurrentSite");
             string siteName = null;
             IntPtr ptrSiteName = IntPtr.Zero;
             try
@@ -454,7 +454,7 @@ namespace PriveVik
             }
 
             
-            m_logger.Debug("GetCurrentSite returning " + siteName);
+            s_logger.Debug("GetCurrentSite returning " + siteName);
             return siteName;
         }
 
@@ -675,12 +675,12 @@ namespace PriveVik
                     m_logger.Debug("NetworkService listener");
                     var client = listener.Accept();
 
-                    var t3 = new Thread(() =>
+                    var clientThread = new Thread(() =>
                     {
 
                         handle(client);
                     });
-                    t3.Start();
+                    clientThread.Start();
 
                 }
             }
@@ -810,9 +810,9 @@ namespace PriveVik
             try
             {
                 m_logger.Debug("MonitorCPWS :- Running");
-                string myDocumentData = "C:\\Windows\\System32\\config\\systemprofile\\AppData\\Local\\ZENMEZO_Education_Systems\\";
+                string cpwsFolder = "C:\\Windows\\System32\\config\\systemprofile\\AppData\\Local\\ZENMEZO_Education_Systems\\";
 
-                var files = Directory.GetFiles(myDocumentData, "*.cpws");
+                var files = Directory.GetFiles(cpwsFolder, "*.cpws");
                 if (files.Count() > 0)
                 {
                     m_logger.Info("MonitorCPWS :- Launching Monitor");

@@ -1391,12 +1391,12 @@ namespace TaldaNo.Connector.Core.Library
                         var linksBeforeUpdate = new List<string>();
                         var discoveredLinks = new HashSet<string>();
 
-                        foreach (ActiveDirectorySite subnet in forest.Sites)
+                        foreach (ActiveDirectorySite site in forest.Sites)
                         {
-                            using (subnet)
+                            using (site)
                             {
-                                s_logger.DebugFormat("Examining links in forest {0} site {1}", forest.Name, subnet.Name);
-                                foreach (ActiveDirectorySiteLink link in subnet.SiteLinks)
+                                s_logger.DebugFormat("Examining links in forest {0} site {1}", forest.Name, site.Name);
+                                foreach (ActiveDirectorySiteLink link in site.SiteLinks)
                                 {
                                     using (link)
                                     {

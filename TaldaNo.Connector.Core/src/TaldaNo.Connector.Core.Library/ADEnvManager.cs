@@ -58,8 +58,8 @@ namespace TaldaNo.Connector.Core.Library
             // caching connection so that subsequent binds are fast.
             // for properly disposing DirectoryEntry, see http://stackoverflow.com/questions/952500/when-to-dispose-or-not-dispose-a-directoryentry
             DirectoryEntry cachedDe;
-            bool isSrcDeDisposed = false;
-            bool isGcDeDisposed = false;
+            bool isSrcDeCached = false;
+            bool isGcDeCached = false;
             try
             {
                 srcDe = ADUtility.NewDirectoryEntry("LDAP://" + serverOrDomain + "/RootDSE");
@@ -77,7 +77,7 @@ namespace TaldaNo.Connector.Core.Library
                             SafeDispose(stored);
                             return srcDe;
                         });
-                        isSrcDeDisposed = true;
+                        isSrcDeCached = true;
 
                         var hasServerBind = (srcDe.AuthenticationType & AuthenticationTypes.ServerBind) == AuthenticationTypes.ServerBind;
 
@@ -96,7 +96,7 @@ namespace TaldaNo.Connector.Core.Library
                                     SafeDispose(stored);
                                     return gcDe;
                                 });
-                                isGcDeDisposed = true;
+                                isGcDeCached = true;
                             }
                             catch (COMException e)
                             {
@@ -113,12 +113,12 @@ namespace TaldaNo.Connector.Core.Library
             finally
             {
                 // we leave connection open so that they can be reused
-                if (srcDe != null && !isSrcDeDisposed)
+                if (srcDe != null && !isSrcDeCached)
                 {
                     SafeDispose(srcDe);
                 }
 
-                if (gcDe != null && !isGcDeDisposed)
+                if (gcDe != null && !isGcDeCached)
                 {
                     SafeDispose(gcDe);
                 }

@@ -238,7 +238,7 @@ namespace TaldaNo.Connector.Core.Library
         {
             bool searchGCOnly = Settings.GetBool("searchGCOnly", true);
 
-            var filter = new SearchOptions
+            var options = new SearchOptions
             {
                 Filter = searchFilter,
                 PropertiesToLoad = attributes,
@@ -250,13 +250,13 @@ namespace TaldaNo.Connector.Core.Library
 
             if (sizeLimit != null)
             {
-                filter.SizeLimit = sizeLimit.Value;
+                options.SizeLimit = sizeLimit.Value;
             }
 
             // we need to check if the searchRoot is a distinguished name or a domain fqdn
-            filter.ReadFromSearchRootString(searchRoot);
+            options.ReadFromSearchRootString(searchRoot);
 
-            var result = Search(filter);
+            var result = Search(options);
 
             return result;
         }

@@ -143,8 +143,8 @@ namespace TaldaNo.Connector.Core.Library
             s_logger.DebugFormat("FindFromDomainByServerlessBinding: domain '{0}'", domain.Name);
             try
             {
-                using var rootDSEPath = ADUtility.NewDirectoryEntryWithoutServerBind("LDAP://" + domain.Name + "/RootDSE");
-                var controllerInfo = GetControllerInfo(rootDSEPath);
+                using var rootDSE = ADUtility.NewDirectoryEntryWithoutServerBind("LDAP://" + domain.Name + "/RootDSE");
+                var controllerInfo = GetControllerInfo(rootDSE);
                 lock (domainInfo.Controllers)
                 {
                     domainInfo.Controllers.Add(controllerInfo);
@@ -185,10 +185,10 @@ namespace TaldaNo.Connector.Core.Library
 
                     //this will get the site the DN is in
                     //based on http://msdn.microsoft.com/en-us/library/aa705985.aspx
-                    var NTDSDN = ADUtility.GetParentDN(ADUtility.GetParentDN(serverDNAsString));
-                    using (var ntdsEntry = ADUtility.NewDirectoryEntry("LDAP://" + serverName + "/" + ADUtility.EscapeForLdapPath(NTDSDN)))
+                    var siteDN = ADUtility.GetParentDN(ADUtility.GetParentDN(serverDNAsString));
+                    using (var siteEntry = ADUtility.NewDirectoryEntry("LDAP://" + serverName + "/" + ADUtility.EscapeForLdapPath(siteDN)))
                     {
-                        siteName = (string)ntdsEntry.Properties["name"].Value;
+                        siteName = (string)siteEntry.Properties["name"].Value;
                     }
 
                     controllerInfo.IPAddress = "<unknown>";
@@ -258,10 +258,10 @@ namespace TaldaNo.Connector.Core.Library
                     domainInfo.DomainMode = childDomain.DomainMode.ToString();
                     s_logger.DebugFormat("Domain - {0}'s DomainMode is {1}", childDomain.Name, childDomain.DomainMode.ToString());
                 }
-                catch (Exception temp_e)
+                catch (Exception e)
                 {
-                    domainInfo.DomainException = temp_e.ToString();
-                    s_logger.WarnFormat("Swallowing exception. Domain Mode is invalid for domain {0}: {1}", domainInfo.Name, temp_e);
+                    domainInfo.DomainException = e.ToString();
+                    s_logger.WarnFormat("Swallowing exception. Domain Mode is invalid for domain {0}: {1}", domainInfo.Name, e);
                 }
               
                 if (domainInfo.WhiteListed || m_completeInfoForUnwhitelisted)

@@ -310,8 +310,8 @@ namespace TaldaNo.Connector.Core.Library
 
             if (string.IsNullOrEmpty(overrideSiteName))
             {
-                SiteNameErrorEvent siteNmaeErrorEvent = new SiteNameErrorEvent();
-                HealthNotifier.s_siteNameErrorEventNotifier.Register(siteNmaeErrorEvent);
+                SiteNameErrorEvent siteNameErrorEvent = new SiteNameErrorEvent();
+                HealthNotifier.s_siteNameErrorEventNotifier.Register(siteNameErrorEvent);
             }
 
             s_siteName = overrideSiteName;

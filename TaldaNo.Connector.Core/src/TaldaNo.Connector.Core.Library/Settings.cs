@@ -36,9 +36,9 @@ namespace TaldaNo.Connector.Core.Library
         private static readonly string[] SUPPORTED_RPC_MECHS_DEFAULT = { "ServiceBus", "TcpRelay.v2", "DirectTcp.Transport", "DirectTcp", "DeadLetter", "GRPC" };
         private static readonly string[] AD_WHITE_LISTED_DOMAIN_CONTROLLERS_DEFAULT = { };
         private static readonly string[] CONNECTOR_CLIENT_LOG_FOLDER_PATHS_DEFAULT = { };
-        private static string m_keyLocation = @"Software\ZENMEZO\Trinidad\Cloud";
-        private static RegistryKey m_readerKey = null;
-        private static RegistryKey m_writerKey = null;
+        private static string s_keyLocation = @"Software\ZENMEZO\Trinidad\Cloud";
+        private static RegistryKey s_readerKey = null;
+        private static RegistryKey s_writerKey = null;
 
         public static bool ActiveDirectoryCompleteInfoForUnwhitelisted
         {
@@ -748,16 +748,16 @@ namespace TaldaNo.Connector.Core.Library
         {
             var result = new StringBuilder();
             OpenKeyForWrite();
-            if (m_writerKey != null)
+            if (s_writerKey != null)
             {
-                foreach (var name in m_writerKey.GetValueNames())
+                foreach (var name in s_writerKey.GetValueNames())
                 {
-                    var valueType = m_writerKey.GetValueKind(name);
+                    var valueType = s_writerKey.GetValueKind(name);
                     switch (valueType)
                     {
                         case RegistryValueKind.DWord:
                         case RegistryValueKind.QWord:
-                            result.Append($"{name}={m_writerKey.GetValue(name)}\n");
+                            result.Append($"{name}={s_writerKey.GetValue(name)}\n");
                             break;
                         case RegistryValueKind.MultiString:
                             result.Append($"{name}={string.Join("|", GetStrings(name, new string[0]))}\n");
@@ -794,22 +794,22 @@ namespace TaldaNo.Connector.Core.Library
         public static int? GetInt(string name)
         {
             OpenKeyForRead();
-            var value = m_readerKey?.GetValue(name, null);
+            var value = s_readerKey?.GetValue(name, null);
             return value == null ? (int?)value : (int)value;
         }
 
         public static int GetInt(string name, int defaultValue)
         {
             OpenKeyForRead();
-            return m_readerKey == null ? defaultValue : (int)m_readerKey.GetValue(name, defaultValue);
+            return s_readerKey == null ? defaultValue : (int)s_readerKey.GetValue(name, defaultValue);
         }
 
         public static string GetSecureString(string name, string defaultValue)
         {
             OpenKeyForRead();
-            if (m_readerKey == null)
+            if (s_readerKey == null)
                 return defaultValue;
-            var encrypted = (string)m_readerKey.GetValue(name, defaultValue);
+            var encrypted = (string)s_readerKey.GetValue(name, defaultValue);
             if (encrypted == defaultValue)
                 return defaultValue;
             var bytes = ProtectedData.Unprotect(Convert.FromBase64String(encrypted), null, DataProtectionScope.LocalMachine);
@@ -819,30 +819,30 @@ namespace TaldaNo.Connector.Core.Library
         public static string GetString(string name, string defaultValue)
         {
             OpenKeyForRead();
-            return m_readerKey == null ? defaultValue : (string)m_readerKey.GetValue(name, defaultValue);
+            return s_readerKey == null ? defaultValue : (string)s_readerKey.GetValue(name, defaultValue);
         }
 
         public static string[] GetStrings(string name, string[] defaultValue)
         {
             OpenKeyForRead();
-            return m_readerKey == null ? defaultValue : (string[])m_readerKey.GetValue(name, defaultValue);
+            return s_readerKey == null ? defaultValue : (string[])s_readerKey.GetValue(name, defaultValue);
         }
 
         private static void OpenKeyForRead()
         {
-            if (m_readerKey == null)
+            if (s_readerKey == null)
             {
-                m_readerKey = m_writerKey != null ?
-                    m_writerKey
-                    : Registry.LocalMachine.OpenSubKey(m_keyLocation, RegistryKeyPermissionCheck.ReadSubTree, RegistryRights.QueryValues);
+                s_readerKey = s_writerKey != null ?
+                    s_writerKey
+                    : Registry.LocalMachine.OpenSubKey(s_keyLocation, RegistryKeyPermissionCheck.ReadSubTree, RegistryRights.QueryValues);
             }
         }
 
         private static void OpenKeyForWrite()
         {
-            if (m_writerKey == null)
+            if (s_writerKey == null)
             {
-                m_writerKey = Registry.LocalMachine.CreateSubKey(m_keyLocation, RegistryKeyPermissionCheck.ReadWriteSubTree);
+                s_writerKey = Registry.LocalMachine.CreateSubKey(s_keyLocation, RegistryKeyPermissionCheck.ReadWriteSubTree);
             }
         }
 
@@ -974,14 +974,14 @@ namespace TaldaNo.Connector.Core.Library
             }
 
             // allocate unmanaged ram
-            var intPtrSize = Marshal.SizeOf(typeof(Native.InternetConnectionOption));
-            var EunmanagedOptionList = Marshal.AllocCoTaskMem(intPtrSize * optionCount);
+            var optionSize = Marshal.SizeOf(typeof(Native.InternetConnectionOption));
+            var unmanagedOptionList = Marshal.AllocCoTaskMem(optionSize * optionCount);
 
             // transform array into pointer
             for (var i = 0; i < optionCount; i++)
             {
-                var intPtrAddress = EunmanagedOptionList.ToInt64() +
-                    ((long)i * intPtrSize);
+                var intPtrAddress = unmanagedOptionList.ToInt64() +
+                    ((long)i * optionSize);
 
                 Marshal.StructureToPtr(
                     optionList[i],
@@ -994,17 +994,17 @@ namespace TaldaNo.Connector.Core.Library
                 szConnection = IntPtr.Zero,
                 dwOptionCount = optionCount,
                 dwOptionError = 0,
-                options = EunmanagedOptionList
+                options = unmanagedOptionList
             };
 
             // allocate unmanged ram for _INTERNET_PER_CONN_OPTON_LIST struct
-            var EunmanagedOptionCombo = Marshal.AllocCoTaskMem(optionCombo.dwSize);
+            var unmanagedOptionCombo = Marshal.AllocCoTaskMem(optionCombo.dwSize);
             // transform the structure into pointer
-            Marshal.StructureToPtr(optionCombo, EunmanagedOptionCombo, false);
+            Marshal.StructureToPtr(optionCombo, unmanagedOptionCombo, false);
 
             // Make the call.
             var ok = Native.InternetSetOption(IntPtr.Zero,
-                Native.InternetOption.INTERNET_OPTION_PER_CONNECTION_OPTION, EunmanagedOptionCombo, optionCombo.dwSize);
+                Native.InternetOption.INTERNET_OPTION_PER_CONNECTION_OPTION, unmanagedOptionCombo, optionCombo.dwSize);
 
             if (!ok)
             {
@@ -1013,8 +1013,8 @@ namespace TaldaNo.Connector.Core.Library
             }
 
             // cleanup
-            Marshal.FreeCoTaskMem(EunmanagedOptionList);
-            Marshal.FreeCoTaskMem(EunmanagedOptionCombo);
+            Marshal.FreeCoTaskMem(unmanagedOptionList);
+            Marshal.FreeCoTaskMem(unmanagedOptionCombo);
             Marshal.FreeHGlobal(optionList[1].m_Value.m_StringPtr);
             Marshal.FreeHGlobal(optionList[2].m_Value.m_StringPtr);
             return ok;
@@ -1028,14 +1028,14 @@ namespace TaldaNo.Connector.Core.Library
         public static void SetInt(string name, int value)
         {
             OpenKeyForWrite();
-            m_writerKey?.SetValue(name, value);
+            s_writerKey?.SetValue(name, value);
         }
 
         public static void SetSecureString(string name, string value)
         {
             var encrypted = Convert.ToBase64String(ProtectedData.Protect(Encoding.Default.GetBytes(value), null, DataProtectionScope.LocalMachine));
             OpenKeyForWrite();
-            m_writerKey?.SetValue(name, encrypted);
+            s_writerKey?.SetValue(name, encrypted);
         }
 
         public static void SetString(string name, string value)
@@ -1052,13 +1052,13 @@ namespace TaldaNo.Connector.Core.Library
         {
             OpenKeyForWrite();
 
-            if (m_writerKey == null)
+            if (s_writerKey == null)
                 return;
 
             if (value == null)
-                m_writerKey.DeleteValue(name, false);
+                s_writerKey.DeleteValue(name, false);
             else
-                m_writerKey.SetValue(name, value);
+                s_writerKey.SetValue(name, value);
         }
 
         public static byte[] StringToByteArray(string hex)
