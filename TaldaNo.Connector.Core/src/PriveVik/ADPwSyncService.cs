@@ -546,12 +546,11 @@ namespace PriveVik
 
             public NativeMethods.SocketAddress GetSockAddr()
             {
-                var temp = new NativeMethods.SocketAddress
+                return new NativeMethods.SocketAddress
                 {
                     m_sockAddr = m_pinnedSockAddr,
                     m_sockAddrLength = m_size
                 };
-                return temp;
             }
         }
 

@@ -58,7 +58,7 @@ namespace PriveVik
 
         public static void RethrowTerminationException(Exception e)
         {
-            if (e as ThreadInterruptedException != null || e as ThreadAbortException != null)
+            if (e is ThreadInterruptedException || e is ThreadAbortException)
             {
                 throw e;
             }

@@ -1022,7 +1022,7 @@ namespace TaldaNo.Connector.Core.Library
 
             if (m_currentForestName == null)
             {
-                m_currentForestName = Settings.GetString("AD.ForestName", (string)null) ?? Forest.GetCurrentForest().Name;
+                m_currentForestName = Settings.GetString("AD.ForestName", null) ?? Forest.GetCurrentForest().Name;
             }
 
             dcInfo.Set(DomainControllerFields.IsCurrentForest, string.Equals(forestName, m_currentForestName, StringComparison.OrdinalIgnoreCase));
@@ -1169,7 +1169,7 @@ namespace TaldaNo.Connector.Core.Library
             {
                 if (m_currentDomainName == null)
                 {
-                    m_currentDomainName = Settings.GetString("AD.DomainName", (string)null) ?? Domain.GetCurrentDomain().Name;
+                    m_currentDomainName = Settings.GetString("AD.DomainName", null) ?? Domain.GetCurrentDomain().Name;
                 }
 
                 var configurationContext = (string)rootDSE.Properties["configurationNamingContext"].Value;

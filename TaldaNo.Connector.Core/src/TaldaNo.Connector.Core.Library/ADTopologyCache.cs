@@ -852,7 +852,7 @@ namespace TaldaNo.Connector.Core.Library {
                     string netBiosName = null;
 
                     // Parallelize the server checks
-                    ProxyOperationContext.ParallelForEach(domainInfo.Controllers.OfType<ControllerInfo>(), Settings.GetInt("AD.DcInfoThreadLimit", 4), m_cancellationToken,
+                    ProxyOperationContext.ParallelForEach(domainInfo.Controllers.OfType<ControllerInfo>(), Settings.GetInt("AD.DcInfoThreadLimit", ADTopologyFinder.c_defaultMaxDegreeOfParallelism), m_cancellationToken,
                         controllerInfo => {
                             if (m_cancellationToken.IsCancellationRequested) {
                                 s_logger.DebugFormat("Canceling AD topology caching due to cancellation token set");
@@ -921,7 +921,7 @@ namespace TaldaNo.Connector.Core.Library {
         /// <param name="forestInfo">Forest to process</param>
         private void ProcessForestInfo(ForestInfo forestInfo) {
             // Parallelize the domain checks
-            ProxyOperationContext.ParallelForEach(forestInfo.Domains.OfType<DomainInfo>(), Settings.GetInt("AD.DomainInfoThreadLimit", 4), m_cancellationToken,
+            ProxyOperationContext.ParallelForEach(forestInfo.Domains.OfType<DomainInfo>(), Settings.GetInt("AD.DomainInfoThreadLimit", ADTopologyFinder.c_defaultMaxDegreeOfParallelism), m_cancellationToken,
                 domainInfo => {
                     if (m_cancellationToken.IsCancellationRequested) {
                         s_logger.DebugFormat("Canceling AD topology caching due to cancellation token set");

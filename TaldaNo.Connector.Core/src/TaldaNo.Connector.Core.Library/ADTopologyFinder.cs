@@ -275,7 +275,7 @@ namespace TaldaNo.Connector.Core.Library
                             {
                                 if (m_cancellationToken.IsCancellationRequested)
                                 {
-                                    s_logger.DebugFormat("Canceling AD topology finding due to cancellation token set", Array.Empty<object>());
+                                    s_logger.DebugFormat("Canceling AD topology finding due to cancellation token set");
                                     return;
                                 }
 
@@ -341,7 +341,7 @@ namespace TaldaNo.Connector.Core.Library
             {
                 if (m_cancellationToken.IsCancellationRequested)
                 {
-                    s_logger.DebugFormat("Canceling AD topology finding due to cancellation token set", Array.Empty<object>());
+                    s_logger.DebugFormat("Canceling AD topology finding due to cancellation token set");
                     break;
                 }
                 Domain parentDomain = null;
@@ -356,7 +356,7 @@ namespace TaldaNo.Connector.Core.Library
                             {
                                 if (m_cancellationToken.IsCancellationRequested)
                                 {
-                                    s_logger.DebugFormat("Canceling AD topology finding due to cancellation token set", Array.Empty<object>());
+                                    s_logger.DebugFormat("Canceling AD topology finding due to cancellation token set");
                                     return;
                                 }
                                 GetDomainInfo(childDomain, parentDomain);
@@ -455,7 +455,7 @@ namespace TaldaNo.Connector.Core.Library
             {
                 if (m_cancellationToken.IsCancellationRequested)
                 {
-                    s_logger.DebugFormat("Canceling AD topology finding due to cancellation token set", Array.Empty<object>());
+                    s_logger.DebugFormat("Canceling AD topology finding due to cancellation token set");
                     break;
                 }
 
@@ -548,7 +548,7 @@ namespace TaldaNo.Connector.Core.Library
                         {
                             if (m_cancellationToken.IsCancellationRequested)
                             {
-                                s_logger.DebugFormat("Canceling AD topology finding due to cancellation token set", Array.Empty<object>());
+                                s_logger.DebugFormat("Canceling AD topology finding due to cancellation token set");
                                 break;
                             }
                             var serverInfo = new ServerInfo
@@ -580,7 +580,7 @@ namespace TaldaNo.Connector.Core.Library
                     {
                         if (m_cancellationToken.IsCancellationRequested)
                         {
-                            s_logger.DebugFormat("Canceling AD topology finding due to cancellation token set", Array.Empty<object>());
+                            s_logger.DebugFormat("Canceling AD topology finding due to cancellation token set");
                             break;
                         }
                         siteInfo.LinkNames.Add(link.Name);
@@ -628,7 +628,7 @@ namespace TaldaNo.Connector.Core.Library
                     {
                         if (m_cancellationToken.IsCancellationRequested)
                         {
-                            s_logger.DebugFormat("Canceling AD topology finding due to cancellation token set", Array.Empty<object>());
+                            s_logger.DebugFormat("Canceling AD topology finding due to cancellation token set");
                             break;
                         }
                         var subnetInfo = new SubnetInfo
@@ -660,7 +660,7 @@ namespace TaldaNo.Connector.Core.Library
                         {
                             if (m_cancellationToken.IsCancellationRequested)
                             {
-                                s_logger.DebugFormat("Canceling AD topology finding due to cancellation token set", Array.Empty<object>());
+                                s_logger.DebugFormat("Canceling AD topology finding due to cancellation token set");
                                 break;
                             }
                             var bridgeheadServerInfo = new BridgeheadServerInfo
@@ -706,7 +706,7 @@ namespace TaldaNo.Connector.Core.Library
                         {
                             if (m_cancellationToken.IsCancellationRequested)
                             {
-                                s_logger.DebugFormat("Canceling AD topology finding due to cancellation token set", Array.Empty<object>());
+                                s_logger.DebugFormat("Canceling AD topology finding due to cancellation token set");
                             }
                             else
                             {
@@ -745,7 +745,7 @@ namespace TaldaNo.Connector.Core.Library
                     {
                         if (m_cancellationToken.IsCancellationRequested)
                         {
-                            s_logger.DebugFormat("Canceling AD topology finding due to cancellation token set", Array.Empty<object>());
+                            s_logger.DebugFormat("Canceling AD topology finding due to cancellation token set");
                             break;
                         }
                         var trustInfo = new TrustInfo
@@ -799,7 +799,7 @@ namespace TaldaNo.Connector.Core.Library
             {
                 if (m_cancellationToken.IsCancellationRequested)
                 {
-                    s_logger.DebugFormat("Canceling AD topology finding due to cancellation token set", Array.Empty<object>());
+                    s_logger.DebugFormat("Canceling AD topology finding due to cancellation token set");
                     return;
                 }
                 s_logger.DebugFormat("desiredDomainController: {0}", desiredServer);

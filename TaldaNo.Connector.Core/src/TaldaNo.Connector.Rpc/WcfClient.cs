@@ -24,7 +24,7 @@ namespace TaldaNo.Connector.Rpc
 
             using (var factory = new ChannelFactory<T>(binding, address))
             {
-                var channel = (IClientChannel)null;
+                IClientChannel channel = null;
                 try
                 {
                     channel = (IClientChannel)factory.CreateChannel();
